@@ -116,7 +116,7 @@ namespace FamilyPlanner
             {
                 Windows.Services.Store.StoreContext context = Windows.Services.Store.StoreContext.GetDefault();
                 if (owner != IntPtr.Zero)
-                    ((IInitializeWithWindow)(object)context).Initialize(owner);
+                    WinRT.Interop.InitializeWithWindow.Initialize(context, owner);
                 return context;
             }
 
@@ -223,5 +223,14 @@ namespace FamilyPlanner
     {
         public bool OnSale;
         public string Price;
+    }
+
+    public enum MinenixStorePurchaseOutcome
+    {
+        NotAvailable,
+        Purchased,
+        AlreadyOwned,
+        Cancelled,
+        Failed
     }
 }

@@ -106,4 +106,11 @@ namespace FamilyPlanner
         }
 
     }
+
+    public sealed class DataRootChoice
+    {
+        public string Root;
+        public string Origin;
+        public string[] Strays;
+    }
 }

@@ -294,4 +294,14 @@ namespace FamilyPlanner
             }
         }
     }
+
+    internal enum MinenixAutoStartState
+    {
+        Unavailable,
+        Off,
+        On,
+        OffByUser,
+        OffByPolicy,
+        OnByPolicy
+    }
 }

@@ -168,4 +168,17 @@ namespace FamilyPlanner
             return true;
         }
     }
+
+    public enum MinenixEntitlement
+    {
+        Free,
+        AdFree,
+        Development
+    }
+
+    /// <summary>true = ad-free, false = ads, null = not decided yet. May throw.</summary>
+    public interface IMinenixEntitlementSource
+    {
+        bool? ReadAdFree();
+    }
 }

@@ -45,4 +45,13 @@ namespace FamilyPlanner
             return TimeSpan.FromMilliseconds(ms < 700 ? 700 : ms);
         }
     }
+
+    internal enum QuickViewStep
+    {
+        LeaveLock,
+        ShowAndMove,
+        RaiseOnly,
+        HideAway,
+        LockBack
+    }
 }

@@ -132,4 +132,10 @@ namespace FamilyPlanner {
             return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
     }
+
+    /// <summary>Occurrence must stay first: Scope keeps its default when the switch is not used.</summary>
+    internal enum RecurringScope {
+        Occurrence,
+        Series
+    }
 }

@@ -1,0 +1,11 @@
+namespace FamilyPlanner
+{
+    internal enum ButtonRole
+    {
+        Secondary,
+        Confirm,
+        Danger,
+        DangerConfirm,
+        Ghost
+    }
+}
