@@ -353,7 +353,7 @@ namespace FamilyPlanner
                     }
                     // A restored master starts as a yearly date event with reminders off. Pull
                     // then fills in title, flags and dates from the winning copy.
-                    var restored = new PlannerItem { Id = pair.Key, AllDay = true, IsTodo = false, Category = "anniversary", CreatedInMinenix = true, ReminderMinutes = -1, ReminderConfigured = true, RecurrenceFrequency = "yearly", RecurrenceMode = "date", SnoozeUntil = new DateTime(2000, 1, 1) };
+                    var restored = new PlannerItem { Id = pair.Key, AllDay = true, IsTodo = false, Category = "anniversary", CreatedInMinenix = true, ReminderMinutes = -1, ReminderConfigured = true, RecurrenceFrequency = "yearly", RecurrenceMode = "yearly_date", SnoozeUntil = new DateTime(2000, 1, 1) };
                     Pull(restored, theirs);
                     items.Add(restored);
                     result.Changed = true;

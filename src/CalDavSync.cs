@@ -377,6 +377,10 @@ namespace FamilyPlanner {
         internal static async Task DeleteWithAsync(CalDavClient client, PlannerItem item, bool wholeSeries) {
             if (string.IsNullOrWhiteSpace(item.GoogleEventId)) { return; }
             string etag = string.IsNullOrWhiteSpace(item.RemoteETag) ? null : item.RemoteETag;
+            // An occurrence id names its series before the '#', also when the item does not carry
+            // the series id (a journal record keeps only the event id).
+            int hash = item.GoogleEventId.IndexOf('#');
+            if (hash > 0 && string.IsNullOrWhiteSpace(item.GoogleRecurringEventId)) { item.GoogleRecurringEventId = item.GoogleEventId.Substring(0, hash); }
             if (string.IsNullOrWhiteSpace(item.GoogleRecurringEventId)) { await client.DeleteAsync(item.GoogleEventId, etag); return; }
             // A whole series is deleted without an ETag check, because occurrence items do not
             // hold the series ETag.

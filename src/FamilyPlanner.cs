@@ -296,9 +296,12 @@ namespace FamilyPlanner {
             // HttpClient reports its 30-second timeout as TaskCanceledException, so that is
             // treated as an unreachable server.
             if (error is TaskCanceledException) return "unreachable";
-            // Transport errors arrive wrapped (typically HttpRequestException around
-            // WebException), so the whole inner chain is searched.
+            // Transport errors arrive wrapped (HttpRequestException around a SocketException or
+            // an AuthenticationException, or around WebException), so the whole inner chain is
+            // searched.
             for (Exception walk = error; walk != null; walk = walk.InnerException) {
+                if (walk is System.Security.Authentication.AuthenticationException) return "tls";
+                if (walk is System.Net.Sockets.SocketException) return "unreachable";
                 var web = walk as WebException;
                 if (web == null) continue;
                 if (web.Status == WebExceptionStatus.TrustFailure

@@ -1113,7 +1113,7 @@ namespace FamilyPlanner
                    + E(fromUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                    + "&endDateTime=" + E(toUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                    + "&$top=500&$select=id,subject,body,start,end,isAllDay,isCancelled,type,seriesMasterId,isReminderOn,reminderMinutesBeforeStart,categories"
-                   + (withMarks ? "&$expand=singleValueExtendedProperties($filter=id%20eq%20'" + E("") + "')" : "");
+                   + (withMarks ? "&$expand=singleValueExtendedProperties($filter=id%20eq%20'" + E(MarksPropertyId) + "')" : "");
         }
 
         private static async Task<List<MicrosoftEvent>> ReadEventsAsync(string calendarId, DateTime fromUtc, DateTime toUtc)

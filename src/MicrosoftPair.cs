@@ -193,7 +193,7 @@ namespace FamilyPlanner {
             minute = m.Groups[g + 2].Value.Length > 0 ? int.Parse(m.Groups[g + 2].Value, System.Globalization.CultureInfo.InvariantCulture)
                 : (m.Groups[g + 3].Value.Length > 0 ? 30 : (m.Groups[g + 4].Value.Length > 0 ? int.Parse(m.Groups[g + 4].Value, System.Globalization.CultureInfo.InvariantCulture) : 0));
             bool colon = m.Groups[g + 4].Value.Length > 0;
-            if (ap == "오후" || ap == "저녁" || ap == "밤") { if (hour < 12) hour += 12; }
+            if (ap == "오후" || ap == "저녁" || ap == "밤") { if (hour < 12) hour += 12; else if (ap == "밤" && hour == 12) hour = 0; } // 밤 12시 → 자정
             else if (ap == "낮") { if (hour <= 6) hour += 12; }
             else if (ap == "오전" || ap == "아침" || ap == "새벽") { if (hour == 12) hour = 0; }
             else if (!colon && hour >= 1 && hour <= 6) hour += 12; // 오전·오후·콜론 표기 없이 3시/3시반 → 오후 3시/3시 30분

@@ -267,6 +267,7 @@ namespace FamilyPlanner
             // Read on the whole lowered string, before the markers are stripped below.
             bool pm = Regex.IsMatch(t, "오후|저녁|밤|pm|p\\.m\\.");
             bool am = Regex.IsMatch(t, "오전|아침|새벽|am|a\\.m\\.");
+            bool night = t.Contains("밤");
             t = Regex.Replace(t, "오전|오후|아침|저녁|밤|새벽|a\\.m\\.|p\\.m\\.|am|pm", " ");
             // Korean forms people naturally type: 3시 30분, 3시30분, 3시 반, 3시, bare 3.
             t = Regex.Replace(t, "(\\d)\\s*시\\s*반", "$1:30");
@@ -280,10 +281,10 @@ namespace FamilyPlanner
             t = t.Replace(" ", "");
             if (!MinenixTimeInput.TryParse(t, out TimeSpan wall)) return null;
             int hour = wall.Hours;
-            // "3:30 pm" becomes 15:30 (930), "12 am" becomes 0 and "12 pm" stays 12. Hours of 12
-            // or more are kept as typed, so "15:00 pm" reads 15:00.
+            // "3:30 pm" becomes 15:30 (930), "12 am" and "밤 12시" become 0 and "12 pm" stays 12.
+            // Hours of 12 or more are kept as typed, so "15:00 pm" reads 15:00.
             if (pm && hour < 12) hour += 12;
-            if (am && hour == 12) hour = 0;
+            if ((am || night) && hour == 12) hour = 0;
             return hour * 60 + wall.Minutes;
         }
 
