@@ -18,6 +18,16 @@ namespace FamilyPlanner.Tests
             Assert.True(r.Understood);
         }
 
+        [Theory]
+        [InlineData("밤 12시 야식", 0)]
+        [InlineData("밤 11시 야식", 23)]
+        [InlineData("새벽 12시 야식", 0)]
+        [InlineData("오후 12시 점심", 12)]
+        public void NightAndMorningTwelveAreMidnight(string line, int hour)
+        {
+            Assert.Equal(hour, NaturalEntry.Parse(line, Today, Today).Hour);
+        }
+
         [Fact]
         public void RangeWithoutPeriodWordsIsAfternoon()
         {
