@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
 
 namespace FamilyPlanner
@@ -52,8 +51,11 @@ namespace FamilyPlanner
         internal static string SelectionSurfaceColor { get { return Skin.SelectionChip[0]; } }
         internal static string SelectionTextColor { get { return Skin.SelectionChip[1]; } }
 
-        /// <summary>Padding of a dialog body whose first child is Header.</summary>
-        internal static readonly Thickness HeaderBodyMargin = new Thickness(24, 16, 24, 20);
+        /// <summary>
+        /// Padding of a dialog body whose first child is Header. The sides leave room for the
+        /// widest fixed buttons: two of 173 plus their 5-unit gaps in the 400-wide CalDAV login.
+        /// </summary>
+        internal static readonly Thickness HeaderBodyMargin = new Thickness(20, 16, 20, 20);
 
         /// <summary>Accepts #RRGGBB and #AARRGGBB; throws on anything else.</summary>
         internal static SolidColorBrush Brush(string hex)
@@ -64,9 +66,10 @@ namespace FamilyPlanner
         }
 
         /// <summary>
-        /// The whole visible frame of a borderless transparent window: rounded page background,
-        /// outline and shadow, with the body's default text colour. A header, when given, stays
-        /// on top while the body scrolls below it.
+        /// The whole visible frame of a borderless transparent window: rounded page background
+        /// and outline, with the body's default text colour. It fills the window edge to edge
+        /// (no shadow margin), since callers size fixed-width buttons to the window's width. A
+        /// header, when given, stays on top while the body scrolls below it.
         /// </summary>
         internal static UIElement Shell(UIElement body, UIElement header = null)
         {
@@ -75,10 +78,7 @@ namespace FamilyPlanner
                 Background = Skin.PageBrush(),
                 BorderBrush = Brush(Skin.WindowBorder),
                 BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(14),
-                // The margin leaves room inside the window for the shadow.
-                Margin = new Thickness(10),
-                Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Direction = 270, Opacity = Skin.IsDark ? 0.45 : 0.16 }
+                CornerRadius = new CornerRadius(14)
             };
             TextElement.SetForeground(frame, Brush(Skin.InkBody));
             if (header == null)
