@@ -14,8 +14,9 @@ namespace FamilyPlanner
         internal static string Of(string address)
         {
             if (origin.Length == 0) return address;
-            Uri uri = new Uri(address);
-            return origin + uri.PathAndQuery;
+            int host = address.IndexOf("://", StringComparison.Ordinal) + 3;
+            int path = address.IndexOf('/', host);
+            return origin + (path < 0 ? "" : address.Substring(path));
         }
     }
 }
