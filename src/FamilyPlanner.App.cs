@@ -62,4 +62,61 @@ namespace FamilyPlanner
             }
         }
     }
+
+    /// <summary>
+    /// 프로그램의 시작: 데이터 폴더, 이전 판의 정리, 설정, 언어, 스킨, 광고 제거 권한, 일정
+    /// 순으로 준비한 뒤 주 창을 연다.
+    /// </summary>
+    internal sealed class App : System.Windows.Application
+    {
+        [STAThread]
+        private static int Main()
+        {
+            StartupTimer.Mark("main");
+            string root;
+            // 쓸 수 없는 MINENIX_DATA_ROOT는 실제 사용자 데이터를 건드리기 전에 시작을 멈춘다.
+            try { root = AppDataPaths.Root; }
+            catch (TypeInitializationException ex)
+            {
+                System.Windows.MessageBox.Show((ex.InnerException ?? ex).Message, "MINENIX");
+                return 1;
+            }
+            System.IO.Directory.CreateDirectory(root);
+            DataRootChoice choice = AppDataPaths.Choice;
+            if (choice.Strays.Length > 0) ErrorLog.Write("Data root", null, choice.Origin + " " + string.Join(";", choice.Strays));
+            SettingsMigration.BackupPreUpgradeOnce();
+            LegacyKboFiles.Remove(root);
+            PlannerSettings settings = Store.LoadSettings();
+            bool changed = SettingsMigration.MigrateSettings(settings);
+            if (MinenixHeaderSwitchLimit.Enforce(settings)) changed = true;
+            if (changed) Store.SaveSettings(settings);
+            MinenixLocalization.Apply(settings.LanguageMode);
+            MinenixPopupChrome.Skin = MinenixPopupPalette.For(ThemeOf(settings));
+            CategorySlots.Apply(settings);
+            MinenixEntitlements.Restore(settings);
+            MinenixEntitlements.UseSource(new MinenixAnyEntitlementSource(
+                new MinenixLicenseKeySource(settings), new MinenixStoreAddOnSource()));
+            StartupTimer.Mark("settings");
+            System.Collections.Generic.List<PlannerItem> items = Store.LoadItems();
+            StartupTimer.Mark("items");
+            App app = new App();
+            MainWindow window = new MainWindow(settings, items);
+            window.ContentRendered += delegate
+            {
+                StartupTimer.Finish();
+                if (Store.CurrentItemsUnreadable)
+                    new NoticeWindow(MinenixLocalization.T("data.itemsUnreadable"), true, MinenixLocalization.T("data.itemsUnreadableTitle")) { Owner = window }.ShowDialog();
+            };
+            return app.Run(window);
+        }
+
+        // 바탕화면 밝기를 따를 때는 저장된 창 자리의 배경을 재어 테마를 고른다.
+        private static string ThemeOf(PlannerSettings settings)
+        {
+            if (!settings.ThemeAuto) return settings.ThemeId;
+            double? luminance = DesktopBrightness.Measure(
+                new System.Windows.Rect(settings.Left, settings.Top, settings.Width, settings.Height), System.Windows.SystemParameters.WorkArea);
+            return luminance == null ? settings.ThemeId : DesktopBrightness.ThemeFor(luminance.Value, settings.ThemeId);
+        }
+    }
 }
