@@ -161,6 +161,27 @@ namespace FamilyPlanner.Tests
         }
 
         [Fact]
+        public async Task RecordedOccurrenceDeleteKeepsTheSeries()
+        {
+            string user = await Connect();
+            DateTime start = DateTime.Today.AddDays(1).AddHours(8);
+            server.Put(user, "walk.ics", Ics("walk", start, "Walk", "RRULE:FREQ=DAILY;COUNT=3\r\n"));
+            List<PlannerItem> items = new List<PlannerItem>();
+            PlannerSettings settings = Settings();
+            await Sync(items, settings);
+            Assert.Equal(3, items.Count);
+
+            // The record keeps only the occurrence's own id, "walk.ics#stamp".
+            PlannerItem second = items.OrderBy(x => x.Start).ElementAt(1);
+            RemoteChangeJournal.Begin(second, null, false);
+            await Sync(items, settings);
+
+            string series = Assert.Single(server.Events(user));
+            Assert.Contains("EXDATE", series);
+            Assert.Equal(new[] { start, start.AddDays(2) }, items.Select(x => x.Start).OrderBy(x => x));
+        }
+
+        [Fact]
         public async Task AnniversaryIsMirroredOntoTheCalendarOnce()
         {
             string user = await Connect();

@@ -5,10 +5,13 @@ namespace FamilyPlanner.Tests
 {
     public class TimeInputTests
     {
-        [Fact]
-        public void TypedKoreanTimeReachesMinutes()
+        [Theory]
+        [InlineData("오후 3시 30분", 15 * 60 + 30)]
+        [InlineData("밤 12시", 0)]
+        [InlineData("12 pm", 12 * 60)]
+        public void TypedTimeReachesMinutes(string text, int minutes)
         {
-            Assert.Equal(15 * 60 + 30, MinenixTimeRange.Parse("오후 3시 30분"));
+            Assert.Equal(minutes, MinenixTimeRange.Parse(text));
         }
 
         [Theory]
