@@ -101,11 +101,12 @@ namespace FamilyPlanner
             StartupTimer.Mark("items");
             App app = new App();
             MainWindow window = new MainWindow(settings, items);
-            window.ContentRendered += delegate
+            window.ContentRendered += async delegate
             {
                 StartupTimer.Finish();
                 if (Store.CurrentItemsUnreadable)
                     new NoticeWindow(MinenixLocalization.T("data.itemsUnreadable"), true, MinenixLocalization.T("data.itemsUnreadableTitle")) { Owner = window }.ShowDialog();
+                await window.StartAsync();
             };
             return app.Run(window);
         }
