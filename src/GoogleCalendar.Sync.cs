@@ -17,7 +17,7 @@ namespace FamilyPlanner
         internal const string Scope = "openid email offline_access User.Read Calendars.ReadWrite MailboxSettings.ReadWrite";
         internal const string LegacyScope = "openid email offline_access User.Read Calendars.ReadWrite";
         internal const string AnniversaryCategory = "MINENIX Anniversary";
-        private const string Graph = "https://graph.microsoft.com/v1.0";
+        private static readonly string Graph = ServiceOrigin.Of("https://graph.microsoft.com/v1.0");
         private const string MarksPropertyId = "String {d31e5342-ca3f-45dd-a6e4-48f44dfffd1f} Name MinenixMarks";
         private const int SeriesRulesPerSync = 40;
 
@@ -95,7 +95,7 @@ namespace FamilyPlanner
 
         internal static string AuthorizeUrl(string redirect, string state, string challenge)
         {
-            return "https://login.microsoftonline.com/" + Tenant + "/oauth2/v2.0/authorize?client_id=" + E(ClientId)
+            return ServiceOrigin.Of("https://login.microsoftonline.com/") + Tenant + "/oauth2/v2.0/authorize?client_id=" + E(ClientId)
                    + "&response_type=code&redirect_uri=" + E(redirect) + "&response_mode=query&scope=" + E(Scope)
                    + "&state=" + E(state) + "&code_challenge=" + E(challenge)
                    + "&code_challenge_method=S256&prompt=select_account";
@@ -1041,7 +1041,7 @@ namespace FamilyPlanner
         private static async Task<MicrosoftToken> TokenRequest(string body)
         {
             string response = await RemoteRetry.SendAsync(Http,
-                () => new HttpRequestMessage(HttpMethod.Post, "https://login.microsoftonline.com/" + Tenant + "/oauth2/v2.0/token")
+                () => new HttpRequestMessage(HttpMethod.Post, ServiceOrigin.Of("https://login.microsoftonline.com/" + Tenant + "/oauth2/v2.0/token"))
                 {
                     Content = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded")
                 },
