@@ -15,11 +15,9 @@ namespace FamilyPlanner
         internal const string Microsoft = "microsoft";
         private const string GoogleHolidaySuffix = "#holiday@group.v.calendar.google.com";
 
-        // Google is named here (ServiceName, ServiceOf) but has no provider until the Google
-        // Calendar provider is written; until then ById("google") is null and Google never
-        // counts as connected.
         private static readonly ICalendarProvider[] Providers =
         {
+            new GoogleCalendarProvider(),
             new MicrosoftCalendarProvider(),
             new CalDavCalendarProvider(CalDavAccounts.Naver),
             new CalDavCalendarProvider(CalDavAccounts.ICloud)
@@ -91,10 +89,7 @@ namespace FamilyPlanner
             }
         }
 
-        /// <summary>
-        /// The item's provider; rows without one belong to Google, so this is never null once the
-        /// Google provider is registered.
-        /// </summary>
+        /// <summary>The item's provider; rows without one belong to Google, so this is never null.</summary>
         internal static ICalendarProvider ProviderFor(PlannerItem item)
         {
             return ById(ServiceOf(item)) ?? ById(Google);
@@ -151,9 +146,7 @@ namespace FamilyPlanner
 
         internal static Task DeleteAsync(PlannerItem item, bool wholeSeries)
         {
-            ICalendarProvider provider = ProviderFor(item);
-            if (provider == null) throw new InvalidOperationException(MinenixLocalization.T("google.notConnected"));
-            return provider.DeleteAsync(item, wholeSeries);
+            return ProviderFor(item).DeleteAsync(item, wholeSeries);
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace FamilyPlanner
     /// <summary>
     /// The Google Calendar rules that need no network: which calendars a pass receives, the
     /// Tasks permission, and the normalising of the planner's own marks read back from remote
-    /// events. The provider itself (sign-in, sync) is written with the Google issue.
+    /// events. Sign-in and sync are in GoogleCalendar.Api.cs.
     /// </summary>
     internal static partial class GoogleCalendar
     {

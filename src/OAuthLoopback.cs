@@ -19,6 +19,8 @@ namespace FamilyPlanner
     {
         // Ties protected values to this use; the protection itself is Windows' per-user key.
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("FamilyPlanner credentials v1");
+        // Dictionaries as plain JSON objects ({"key":"value"}), the shape of Google's extended properties.
+        private static readonly DataContractJsonSerializerSettings JsonSettings = new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true };
 
         internal sealed class Reply
         {
@@ -143,7 +145,7 @@ namespace FamilyPlanner
                 {
                     using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                     {
-                        object value = new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
+                        object value = new DataContractJsonSerializer(typeof(T), JsonSettings).ReadObject(stream);
                         if (value != null) return (T)value;
                     }
                 }
@@ -156,7 +158,7 @@ namespace FamilyPlanner
         {
             using (MemoryStream stream = new MemoryStream())
             {
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
+                new DataContractJsonSerializer(typeof(T), JsonSettings).WriteObject(stream, value);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
