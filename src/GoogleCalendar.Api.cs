@@ -252,7 +252,11 @@ namespace FamilyPlanner
                         item = new PlannerItem { Id = Guid.NewGuid().ToString(), GoogleEventId = remote.Id };
                         local.Add(item);
                     }
-                    ApplyRemote(item, remote, calendar, defaultReminder);
+                    // A row the server refused keeps its edit for the next try.
+                    if (!item.PendingGoogleSync)
+                    {
+                        ApplyRemote(item, remote, calendar, defaultReminder);
+                    }
                 }
 
                 local.RemoveAll(delegate (PlannerItem x)

@@ -51,7 +51,7 @@ namespace FamilyPlanner
                     Editable = true
                 };
                 sources.Add(source);
-                foreach (PlannerItem row in items.Where(x => x.GoogleTaskEvent && x.GoogleCalendarId == source.Id
+                foreach (PlannerItem row in items.Where(x => x.GoogleCalendarId == source.Id
                                                              && (string.IsNullOrWhiteSpace(x.GoogleEventId) || x.PendingGoogleSync)).ToList())
                 {
                     await UpsertAsync(row);
@@ -63,7 +63,7 @@ namespace FamilyPlanner
                 foreach (GoogleTask task in tasks.Where(x => x != null && !x.Deleted && !string.IsNullOrWhiteSpace(x.Id)))
                 {
                     live.Add(task.Id);
-                    PlannerItem row = items.FirstOrDefault(x => x.GoogleTaskEvent && x.GoogleEventId == task.Id && x.GoogleCalendarId == source.Id);
+                    PlannerItem row = items.FirstOrDefault(x => x.GoogleEventId == task.Id && x.GoogleCalendarId == source.Id);
                     if (row == null)
                     {
                         row = new PlannerItem { Id = Guid.NewGuid().ToString() };
@@ -71,7 +71,7 @@ namespace FamilyPlanner
                     }
                     ApplyTask(row, task, source);
                 }
-                items.RemoveAll(x => x.GoogleTaskEvent && x.GoogleCalendarId == source.Id && !string.IsNullOrWhiteSpace(x.GoogleEventId)
+                items.RemoveAll(x => x.GoogleCalendarId == source.Id && !string.IsNullOrWhiteSpace(x.GoogleEventId)
                                      && !x.PendingGoogleSync && !live.Contains(x.GoogleEventId));
             }
             return sources;
