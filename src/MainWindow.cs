@@ -12,10 +12,10 @@ using System.Windows.Threading;
 namespace FamilyPlanner
 {
     /// <summary>
-    /// The main window: the items from today on, one line each, with quick entry on a chosen
-    /// date, the calendar accounts, sync (at start, every AutoSyncMinutes and on demand),
-    /// reminders and, while ads are shown, the ad slot. Its size and place go back into the
-    /// settings, which are saved when it closes.
+    /// The main window: the items still running today or to come (a repeating one at its next
+    /// occurrence), one line each, with quick entry on a chosen date, the calendar accounts, sync
+    /// (at start, every AutoSyncMinutes and on demand), reminders and, while ads are shown, the
+    /// ad slot. Its size and place go back into the settings, which are saved when it closes.
     /// </summary>
     internal sealed class MainWindow : Window
     {
@@ -74,23 +74,24 @@ namespace FamilyPlanner
         }
 
         /// <summary>
-        /// After the first render: the ad-free check and the ad slot, reminders, and a sync pass
-        /// now and every AutoSyncMinutes.
+        /// After the first render: reminders, a sync pass now and every AutoSyncMinutes, and,
+        /// without holding those up, the ad-free check and the ad slot.
         /// </summary>
         internal async Task StartAsync()
         {
-            await CheckEntitlementAsync();
             reminderTimer.Start();
+            Task ads = CheckEntitlementAsync();
             await SyncAsync(false);
             syncTimer.Interval = TimeSpan.FromMinutes(Math.Max(1, settings.AutoSyncMinutes));
             syncTimer.Start();
+            await ads;
         }
 
         internal void ShowItems()
         {
             list.Items.Clear();
             string dateFormat = MinenixDateFormats.Detail(settings.DetailDateFormat);
-            foreach (PlannerItem item in MinenixItemQuery.Filter(items, null, DateTime.Today, DateTime.MaxValue))
+            foreach (PlannerItem item in MinenixItemQuery.Filter(items.Select(x => ReminderSchedule.Occurrence(x, DateTime.Today)), null, DateTime.MinValue, DateTime.MaxValue))
             {
                 string when = item.Start.ToString(dateFormat, CultureInfo.InvariantCulture);
                 if (!item.AllDay) when += " " + MinenixTimeRange.Text(item.Start.Hour * 60 + item.Start.Minute, settings.Use24HourTime);
@@ -140,7 +141,7 @@ namespace FamilyPlanner
                 string account = source.AccountOf(service);
                 return account == "" ? ExternalCalendar.ServiceName(service) : account;
             }) { Owner = this };
-            accounts.Change = ChangeAccountAsync;
+            accounts.Change = (service, connect) => ChangeAccountAsync(service, connect, accounts);
             accounts.CancelConnect = delegate
             {
                 foreach (ICalendarProvider provider in new[] { ExternalCalendar.Google, ExternalCalendar.Microsoft }.Select(ExternalCalendar.ById).Where(x => x != null))
@@ -151,14 +152,24 @@ namespace FamilyPlanner
 
         /// <summary>
         /// Connects through the provider (a CalDAV account is already saved by its login window),
-        /// or signs out, then runs a pass. True when the service ends in the state asked for.
+        /// or signs out, then runs a pass. True when the service ends in the state asked for; a
+        /// service's own message (InvalidOperationException) is shown over the accounts window.
         /// </summary>
-        private async Task<bool> ChangeAccountAsync(string service, bool connect)
+        private async Task<bool> ChangeAccountAsync(string service, bool connect, Window accounts)
         {
             ICalendarProvider provider = ExternalCalendar.ById(service);
             if (provider == null) return false;
-            if (!connect) provider.Disconnect();
-            else if (!CalDavAccounts.IsKind(service)) await provider.ConnectAsync();
+            try
+            {
+                if (!connect) provider.Disconnect();
+                else if (!CalDavAccounts.IsKind(service)) await provider.ConnectAsync();
+            }
+            catch (InvalidOperationException ex)
+            {
+                ErrorLog.Write("Change calendar account", ex);
+                new NoticeWindow(ex.Message, true) { Owner = accounts }.ShowDialog();
+                return false;
+            }
             await SyncAsync(false);
             return provider.IsConnected == connect;
         }
@@ -192,13 +203,14 @@ namespace FamilyPlanner
         private void CheckReminders()
         {
             if (reminderOpen) return;
-            List<PlannerItem> due = ReminderSchedule.Due(items, settings, DateTime.Now);
+            DateTime now = DateTime.Now;
+            List<PlannerItem> due = ReminderSchedule.Due(items, settings, now);
             if (due.Count == 0) return;
             reminderOpen = true;
             Rect target = settings.ReminderPosition == "screen" ? SystemParameters.WorkArea : new Rect(Left, Top, ActualWidth, ActualHeight);
             new ReminderWindow(due, minutes =>
             {
-                ReminderSchedule.Complete(due, minutes, DateTime.Now);
+                ReminderSchedule.Complete(due, minutes, now, DateTime.Now);
                 reminderOpen = false;
                 SaveItems();
             }, target).Show();

@@ -173,6 +173,8 @@ namespace FamilyPlanner {
             } else if ((m = Regex.Match(text, "정오")).Success) {
                 r.Hour = 12; r.Minute = 0; r.HasTime = true; text = Cut(text, m);
             }
+            // 밤 12시 is the midnight that ends the named day: 0시 of the next day.
+            if (r.HasTime && m.Groups[1].Value == "밤" && r.Hour == 0) r.Date = r.Date.AddDays(1);
 
             r.Understood = r.Understood || r.HasTime || r.Repeat != null;
             // Cuts leave runs of spaces, collapsed here.

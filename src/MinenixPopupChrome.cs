@@ -25,7 +25,7 @@ namespace FamilyPlanner
     internal static class MinenixPopupChrome
     {
         /// <summary>The start sets this once from the saved theme, before the first window.</summary>
-        internal static MinenixPopupPalette Skin { get; set; } = MinenixPopupPalette.Light;
+        internal static MinenixPopupPalette Skin = MinenixPopupPalette.Light;
 
         internal static string InkTitleColor { get { return Skin.InkTitle; } }
         internal static string InkBodyColor { get { return Skin.InkBody; } }
@@ -68,8 +68,7 @@ namespace FamilyPlanner
         /// <summary>
         /// The whole visible frame of a borderless transparent window: rounded page background
         /// and outline, with the body's default text colour. It fills the window edge to edge
-        /// (no shadow margin), since callers size fixed-width buttons to the window's width. A
-        /// header, when given, stays on top while the body scrolls below it.
+        /// (no shadow margin), since callers size fixed-width buttons to the window's width.
         /// </summary>
         internal static UIElement Shell(UIElement body, UIElement header = null)
         {
@@ -81,24 +80,7 @@ namespace FamilyPlanner
                 CornerRadius = new CornerRadius(14)
             };
             TextElement.SetForeground(frame, Brush(Skin.InkBody));
-            if (header == null)
-            {
-                frame.Child = body;
-                return frame;
-            }
-            DockPanel layout = new DockPanel();
-            Border top = new Border
-            {
-                Background = Brush(Skin.HeaderSurface),
-                BorderBrush = Brush(Skin.Hairline),
-                BorderThickness = new Thickness(0, 0, 0, 1),
-                CornerRadius = new CornerRadius(13, 13, 0, 0),
-                Child = header
-            };
-            DockPanel.SetDock(top, Dock.Top);
-            layout.Children.Add(top);
-            layout.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-            frame.Child = layout;
+            frame.Child = body;
             return frame;
         }
 

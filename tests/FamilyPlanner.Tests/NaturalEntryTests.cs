@@ -19,13 +19,15 @@ namespace FamilyPlanner.Tests
         }
 
         [Theory]
-        [InlineData("밤 12시 야식", 0)]
-        [InlineData("밤 11시 야식", 23)]
-        [InlineData("새벽 12시 야식", 0)]
-        [InlineData("오후 12시 점심", 12)]
-        public void NightAndMorningTwelveAreMidnight(string line, int hour)
+        [InlineData("밤 12시 야식", 0, 1)]
+        [InlineData("밤 11시 야식", 23, 0)]
+        [InlineData("새벽 12시 야식", 0, 0)]
+        [InlineData("오후 12시 점심", 12, 0)]
+        public void NightAndMorningTwelveAreMidnight(string line, int hour, int days)
         {
-            Assert.Equal(hour, NaturalEntry.Parse(line, Today, Today).Hour);
+            NaturalEntry.Result r = NaturalEntry.Parse(line, Today, Today);
+            Assert.Equal(hour, r.Hour);
+            Assert.Equal(Today.AddDays(days), r.Date);
         }
 
         [Fact]

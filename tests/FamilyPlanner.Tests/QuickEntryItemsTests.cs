@@ -31,6 +31,15 @@ namespace FamilyPlanner.Tests
         }
 
         [Fact]
+        public void NightTwelveOnANamedDayIsTheMidnightThatEndsIt()
+        {
+            PlannerItem item = QuickEntryItems.From("금요일 밤 12시 알람", Today, "local:personal", Settings(), Today);
+            Assert.Equal("알람", item.Title);
+            Assert.Equal(new DateTime(2026, 12, 19), item.Start);
+            Assert.False(item.AllDay);
+        }
+
+        [Fact]
         public void RepeatingAllDayLineKeepsItsRule()
         {
             PlannerItem item = QuickEntryItems.From("매주 월요일 운동", Today.AddDays(1), "local:personal", Settings(), Today);

@@ -60,11 +60,38 @@ namespace FamilyPlanner.Tests
         {
             PlannerSettings settings = Settings();
             PlannerItem item = Timed(5);
-            ReminderSchedule.Complete(new[] { item }, 10, Noon);
+            ReminderSchedule.Complete(new[] { item }, 10, Noon, Noon);
             Assert.Empty(ReminderSchedule.Due(new[] { item }, settings, Noon.AddMinutes(9)));
             Assert.Single(ReminderSchedule.Due(new[] { item }, settings, Noon.AddMinutes(10)));
-            ReminderSchedule.Complete(new[] { item }, null, Noon.AddMinutes(10));
+            ReminderSchedule.Complete(new[] { item }, null, Noon.AddMinutes(10), Noon.AddMinutes(10));
             Assert.Empty(ReminderSchedule.Due(new[] { item }, settings, Noon.AddMinutes(20)));
+        }
+
+        [Fact]
+        public void WeeklyItemIsListedAndRemindedAtEachOccurrence()
+        {
+            PlannerSettings settings = Settings();
+            DateTime wednesday = new DateTime(2026, 12, 16);
+            PlannerItem weekly = QuickEntryItems.From("매주 월요일 오전 10시 주간보고", wednesday, "local:personal", settings, wednesday);
+            DateTime first = new DateTime(2026, 12, 21, 10, 0, 0), second = first.AddDays(7);
+            PlannerItem running = new PlannerItem { Title = "trip", Start = wednesday.AddDays(-1), End = wednesday.AddDays(1), AllDay = true };
+            PlannerItem brought = new PlannerItem { Title = "occurrence", Start = wednesday.AddDays(-7), End = wednesday.AddDays(-7).AddHours(1), RecurrenceFrequency = "weekly", GoogleRecurringEventId = "series" };
+
+            Assert.Equal(first, ReminderSchedule.Occurrence(weekly, wednesday).Start);
+            Assert.Same(running, ReminderSchedule.Occurrence(running, wednesday));
+            Assert.Null(ReminderSchedule.Occurrence(brought, wednesday));
+            PlannerItem next = ReminderSchedule.Occurrence(weekly, first.Date.AddDays(1));
+            Assert.Equal(second, next.Start);
+            Assert.Equal(weekly.End - weekly.Start, next.End - next.Start);
+            Assert.Equal(first, weekly.Start);
+
+            Assert.Empty(ReminderSchedule.Due(new[] { weekly }, settings, first.AddMinutes(-11)));
+            List<PlannerItem> due = ReminderSchedule.Due(new[] { weekly }, settings, first.AddMinutes(-5));
+            Assert.Equal(new[] { weekly }, due);
+            ReminderSchedule.Complete(due, null, first.AddMinutes(-5), first.AddHours(2));
+            Assert.Empty(ReminderSchedule.Due(new[] { weekly }, settings, first.AddMinutes(30)));
+            Assert.Empty(ReminderSchedule.Due(new[] { weekly }, settings, second.AddMinutes(-11)));
+            Assert.Equal(new[] { weekly }, ReminderSchedule.Due(new[] { weekly }, settings, second.AddMinutes(-5)));
         }
     }
 }
