@@ -30,7 +30,7 @@ namespace FamilyPlanner
         internal static PlannerItem Occurrence(PlannerItem item, DateTime from)
         {
             TimeSpan length = EndOf(item) - item.Start;
-            if (EndOf(item) > from) return item;
+            if (item.Start + length > from) return item;
             if (string.IsNullOrWhiteSpace(item.RecurrenceFrequency) || !string.IsNullOrWhiteSpace(item.GoogleRecurringEventId)) return null;
             IEnumerable<DateTime> starts;
             if (item.AnniversaryLunar)
