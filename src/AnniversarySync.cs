@@ -461,8 +461,8 @@ namespace FamilyPlanner
                 var series = group.Where(x => x.Series).OrderBy(x => x.RemoteId, StringComparer.Ordinal).ToList();
                 // Without any series copy, a solar anniversary is rebuilt in full by Push.
                 if (series.Count == 0) return await Push(master, group, calendarId, today, remote, paint);
-                // The kept series is rewritten only when its color differs from the current one.
-                if (paint.Token != null && series[0].ColorToken != paint.Token) await remote.UpsertAsync(RemoteItem(master, BasisOf(master), true, 0, series[0].CalendarId, series[0].RemoteId, paint.Color));
+                // The kept series is rewritten when its color or its shape differs from the current one.
+                if ((paint.Token != null && series[0].ColorToken != paint.Token) || series[0].Shape != ShapeOf(master)) await remote.UpsertAsync(RemoteItem(master, BasisOf(master), true, 0, series[0].CalendarId, series[0].RemoteId, paint.Color));
                 foreach (var mirror in group.Where(x => x != series[0])) await remote.DeleteAsync(Target(mirror));
                 return RefsOf(new[] { series[0] });
             }

@@ -142,12 +142,12 @@ namespace FamilyPlanner
                         subscription.LastWarning = unsupported > 0 ? MinenixLocalization.F("subscription.unsupportedRepeat", unsupported) : null;
                         var items = Stamp(expanded, subscription);
                         // The cache is written before ETag and LastModified are updated. If the
-                        // write fails silently, a later 304 serves the old cache under the new
-                        // validators.
-                        WriteCache(subscription, items);
-                        subscription.ETag = response.Headers.ETag == null ? null : response.Headers.ETag.ToString();
+                        // write fails, both are cleared, so the next fetch is not answered with a
+                        // 304 for the old cache.
+                        bool cached = WriteCache(subscription, items);
+                        subscription.ETag = !cached || response.Headers.ETag == null ? null : response.Headers.ETag.ToString();
                         // "R" gives the RFC 1123 form that If-Modified-Since expects.
-                        subscription.LastModified = response.Content.Headers.LastModified == null ? null : response.Content.Headers.LastModified.Value.ToString("R");
+                        subscription.LastModified = !cached || response.Content.Headers.LastModified == null ? null : response.Content.Headers.LastModified.Value.ToString("R");
                         subscription.LastFetched = DateTime.Now;
                         subscription.LastCount = items.Count;
                         subscription.LastError = null;
@@ -213,9 +213,9 @@ namespace FamilyPlanner
         }
         /// <summary>
         /// The data is written to a temporary file and then swapped in, so a crash midway leaves
-        /// the previous cache intact.
+        /// the previous cache intact. Returns false when the write failed.
         /// </summary>
-        private static void WriteCache(CalendarSubscription subscription, List<PlannerItem> items)
+        private static bool WriteCache(CalendarSubscription subscription, List<PlannerItem> items)
         {
             try
             {
@@ -227,8 +227,9 @@ namespace FamilyPlanner
                 // File.Replace needs the destination to exist, so the first write uses Move
                 // instead.
                 if (System.IO.File.Exists(path)) System.IO.File.Replace(temp, path, null); else System.IO.File.Move(temp, path);
+                return true;
             }
-            catch (Exception ex) { ErrorLog.Write("Write subscription cache", ex, null); }
+            catch (Exception ex) { ErrorLog.Write("Write subscription cache", ex, null); return false; }
         }
         /// <summary>
         /// Forces subscription items into a read-only, non-repeating, unsynced form whatever the

@@ -131,7 +131,8 @@ namespace FamilyPlanner {
                     CTag = props.Elements(CalendarServer + "getctag").Select(x => x.Value).FirstOrDefault(),
                     ReadOnly = props.Elements(Dav + "current-user-privilege-set").Any()
                         && !props.Elements(Dav + "current-user-privilege-set")
-                            .Descendants(Dav + "privilege").Elements(Dav + "write-content").Any()
+                            .Descendants(Dav + "privilege").Elements().Any(x => x.Name == Dav + "write-content"
+                                || x.Name == Dav + "write" || x.Name == Dav + "all")
                 });
             }
             return found;

@@ -309,6 +309,10 @@ internal sealed class MinenixSegmentedSwitch : Border {
             return;
         }
         if (ImmediateWhen != null && ImmediateWhen()) {
+            // A click still waiting on the timer is overtaken by this one.
+            if (handoff != null) {
+                handoff.Stop();
+            }
             changed(index);
             return;
         }

@@ -183,12 +183,12 @@ namespace FamilyPlanner
             // Ctrl+Enter saves instead of adding a line.
             if ((Keyboard.Modifiers & ModifierKeys.Control) != 0) { Save(); return; }
             // Plain Enter starts the next line with a bullet.
-            int at = box.CaretIndex;
-            // The new line is inserted by hand with the bullet already on it, and the caret is
-            // placed after it. The key is marked handled above, so the text box adds no second
-            // line break.
+            int at = box.SelectionStart;
+            // The new line is inserted by hand with the bullet already on it, in place of any
+            // selected text, and the caret is placed after it. The key is marked handled above, so
+            // the text box adds no second line break.
             string insert = Environment.NewLine + Bullet;
-            box.Text = box.Text.Insert(at, insert);
+            box.Text = box.Text.Remove(at, box.SelectionLength).Insert(at, insert);
             box.CaretIndex = at + insert.Length;
         }
 

@@ -71,6 +71,8 @@ namespace FamilyPlanner {
         // threshold.
         internal void Finish(string what, TimeSpan slowAfter) {
             if (finished) return;
+            // The closing mark makes the total run to now, and gives a timer with no marks a line.
+            Mark("finish");
             finished = true;
             string line = StartupTimer.ReportSteps(start, marks, slowAfter, "0.00");
             if (line != null) ErrorLog.Write(what, null, line);
