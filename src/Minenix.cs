@@ -4,8 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WFColor = System.Windows.Media.Color;
-using WFColorConverter = System.Windows.Media.ColorConverter;
 
 namespace FamilyPlanner
 {
@@ -438,7 +436,7 @@ namespace FamilyPlanner
         private static System.Windows.Media.Brush Brush(string hex)
         {
             // Throws if the string is not a color format ColorConverter can parse.
-            return new SolidColorBrush((WFColor)WFColorConverter.ConvertFromString(hex));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
     }
 
@@ -465,7 +463,7 @@ namespace FamilyPlanner
             root.Children.Add(new TextBlock
             {
                 Text = MinenixLocalization.T("choice.formatFile"),
-                Foreground = B(MinenixPopupChrome.InkMutedColor),
+                Foreground = Brush(MinenixPopupChrome.InkMutedColor),
                 Margin = new Thickness(1, 0, 0, 9)
             });
             root.Children.Add(Choice(MinenixLocalization.T("choice.json"),
@@ -499,7 +497,7 @@ namespace FamilyPlanner
             {
                 Text = detail,
                 FontSize = 11,
-                Foreground = B(MinenixPopupChrome.InkMutedColor),
+                Foreground = Brush(MinenixPopupChrome.InkMutedColor),
                 Margin = new Thickness(0, 2, 0, 0),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center
@@ -515,9 +513,9 @@ namespace FamilyPlanner
             return button;
         }
 
-        private static System.Windows.Media.Brush B(string hex)
+        private static System.Windows.Media.Brush Brush(string hex)
         {
-            return new SolidColorBrush((WFColor)WFColorConverter.ConvertFromString(hex));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
     }
 }

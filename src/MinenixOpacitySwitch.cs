@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Wpf = System.Windows.Point;
 
 namespace FamilyPlanner {
     sealed class MinenixOpacitySwitch : Border {
@@ -85,7 +84,7 @@ namespace FamilyPlanner {
         // bottom; Floor may raise it.
         internal double Minimum { get { return floorValue; } }
         internal double Maximum { get { return Max; } }
-        internal double ValueFromPoint(Wpf local) {
+        internal double ValueFromPoint(Point local) {
             double w = Math.Max(1, inner.ActualWidth);
             // Position maps to value over the inner width, floored at 1 so a zero width cannot
             // divide by zero.

@@ -13,7 +13,6 @@ using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
-using Buu = Windows.UI.Notifications;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Windows.Automation;

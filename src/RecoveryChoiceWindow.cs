@@ -20,7 +20,7 @@ namespace FamilyPlanner {
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             var panel = new StackPanel { Margin = MinenixPopupChrome.HeaderBodyMargin };
             panel.Children.Add(MinenixPopupChrome.Header(this, MinenixLocalization.T("choice.header"), MinenixPopupChrome.AccentInkColor));
-            panel.Children.Add(new TextBlock { Text = MinenixLocalization.T("choice.pick"), Foreground = B(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(1, 0, 0, 9) });
+            panel.Children.Add(new TextBlock { Text = MinenixLocalization.T("choice.pick"), Foreground = Brush(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(1, 0, 0, 9) });
             // Backup and local restore are disabled when their count is zero, and the detail
             // switches to the "none" text. The three file imports are always enabled.
             panel.Children.Add(Choice(MinenixLocalization.T("choice.restoreBackup"), backupCount > 0 ? MinenixLocalization.F("choice.restoreBackupCount", backupCount) : MinenixLocalization.T("choice.restoreBackupNone"), "backup", backupCount > 0, MinenixPopupChrome.ImportantSurfaceColor, MinenixPopupChrome.ImportantInkColor));
@@ -34,7 +34,7 @@ namespace FamilyPlanner {
         Button Choice(string title, string detail, string action, bool enabled, string background, string foreground) {
             var content = new StackPanel { Margin = new Thickness(3, 0, 3, 0) };
             content.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center });
-            content.Children.Add(new TextBlock { Text = detail, FontSize = 11, Foreground = B(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0, 2, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center });
+            content.Children.Add(new TextBlock { Text = detail, FontSize = 11, Foreground = Brush(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0, 2, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center });
             var button = MinenixPopupChrome.Button("", 350, background, foreground);
             button.Content = content; button.Height = 52; button.Margin = new Thickness(0, 4, 0, 0);
             // A disabled button is also dimmed to .45 so it reads as unavailable whatever the
@@ -51,6 +51,6 @@ namespace FamilyPlanner {
         /// ConvertFromString throws on a string that is not a colour, so every colour passed here
         /// must parse.
         /// </summary>
-        static Brush B(string hex) { return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex)); }
+        static Brush Brush(string hex) { return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex)); }
     }
 }

@@ -31,8 +31,8 @@ namespace FamilyPlanner
             WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = System.Windows.Media.Brushes.Transparent;
             ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterOwner;
             var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(24, 21, 24, 22) };
-            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = MinenixLocalization.T(titleKey), FontSize = 20, FontWeight = FontWeights.Bold, Foreground = B(MinenixPopupChrome.InkTitleColor) });
-            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = MinenixText.Words(MinenixLocalization.F(askKey, item.Title)), FontSize = 12, Foreground = B(MinenixPopupChrome.InkMutedColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 7, 0, 17) });
+            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = MinenixLocalization.T(titleKey), FontSize = 20, FontWeight = FontWeights.Bold, Foreground = Brush(MinenixPopupChrome.InkTitleColor) });
+            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = MinenixText.Words(MinenixLocalization.F(askKey, item.Title)), FontSize = 12, Foreground = Brush(MinenixPopupChrome.InkMutedColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 7, 0, 17) });
             // The colors go from accent to warning to danger as the choice affects more
             // occurrences.
             if (moving) { AddChoice(panel, MinenixLocalization.T("repeat.single"), MinenixLocalization.T("repeat.moveSingleDetail"), "single", MinenixPopupChrome.AccentSurfaceColor, MinenixPopupChrome.AccentInkColor); AddChoice(panel, MinenixLocalization.T("repeat.moveAll"), MinenixLocalization.T("repeat.moveAllDetail"), "all", MinenixPopupChrome.DangerSurfaceColor, MinenixPopupChrome.DangerInkColor); }
@@ -46,15 +46,15 @@ namespace FamilyPlanner
         void AddChoice(System.Windows.Controls.Panel panel, string title, string description, string scope, string background, string foreground)
         {
             var content = new System.Windows.Controls.StackPanel();
-            content.Children.Add(new System.Windows.Controls.TextBlock { Text = title, FontWeight = FontWeights.Bold, FontSize = 14, Foreground = B(foreground) });
-            content.Children.Add(new System.Windows.Controls.TextBlock { Text = description, FontSize = 11, Foreground = B(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0, 3, 0, 0) });
-            var b = new System.Windows.Controls.Button { Content = content, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Padding = new Thickness(14, 10, 14, 10), Margin = new Thickness(0, 0, 0, 8), Background = B(background), BorderBrush = B(foreground), BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
+            content.Children.Add(new System.Windows.Controls.TextBlock { Text = title, FontWeight = FontWeights.Bold, FontSize = 14, Foreground = Brush(foreground) });
+            content.Children.Add(new System.Windows.Controls.TextBlock { Text = description, FontSize = 11, Foreground = Brush(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0, 3, 0, 0) });
+            var b = new System.Windows.Controls.Button { Content = content, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Padding = new Thickness(14, 10, 14, 10), Margin = new Thickness(0, 0, 0, 8), Background = Brush(background), BorderBrush = Brush(foreground), BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
             // Scope is set before DialogResult, because setting DialogResult closes the window and
             // the caller reads Scope afterwards.
             b.Click += (_, __) => { Scope = scope; DialogResult = true; };
             panel.Children.Add(b);
         }
-        static System.Windows.Media.Brush B(string value) => new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(value));
+        static System.Windows.Media.Brush Brush(string value) => new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(value));
     }
     /// Popup shown when settings change and the program must be restarted to apply them.
     /// RestartNow is true when the user asked to restart now; closing leaves it false.

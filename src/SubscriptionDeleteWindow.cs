@@ -31,9 +31,9 @@ namespace FamilyPlanner {
             ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterOwner;
             var p = new StackPanel { Margin = MinenixPopupChrome.HeaderBodyMargin };
             p.Children.Add(MinenixPopupChrome.Header(this, MinenixLocalization.T("subscription.deleteTitle"), MinenixPopupChrome.DangerInkColor));
-            var msg = new TextBlock { Text = MinenixText.Words(MinenixLocalization.F("subscription.deleteQuestion", subscriptionName)), FontSize = 14, FontWeight = FontWeights.Bold, Foreground = B(MinenixPopupChrome.DangerInkColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(1,0,0,4) };
+            var msg = new TextBlock { Text = MinenixText.Words(MinenixLocalization.F("subscription.deleteQuestion", subscriptionName)), FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Brush(MinenixPopupChrome.DangerInkColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(1,0,0,4) };
             p.Children.Add(msg);
-            p.Children.Add(new TextBlock { Text = MinenixText.Words(MinenixLocalization.T("subscription.deleteNote")), Foreground = B(MinenixPopupChrome.InkMutedColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(1,0,0,9) });
+            p.Children.Add(new TextBlock { Text = MinenixText.Words(MinenixLocalization.T("subscription.deleteNote")), Foreground = Brush(MinenixPopupChrome.InkMutedColor), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(1,0,0,9) });
             p.Children.Add(Choice(MinenixLocalization.T("subscription.deleteOnly"), MinenixLocalization.F("subscription.deleteOnlyDetail", slotName), RemoveOnly, MinenixPopupChrome.DangerSurfaceColor, MinenixPopupChrome.DangerInkColor));
             // The hide option is offered only when the caller allows it; otherwise RemoveOnly is
             // the only action that can come back.
@@ -49,7 +49,7 @@ namespace FamilyPlanner {
         private Button Choice(string title, string detail, string action, string background, string foreground) {
             var stack = new StackPanel { Margin = new Thickness(3,0,3,0) };
             stack.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center });
-            stack.Children.Add(new TextBlock { Text = MinenixText.Words(detail), FontSize = 11, Foreground = B(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0,2,0,0), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
+            stack.Children.Add(new TextBlock { Text = MinenixText.Words(detail), FontSize = 11, Foreground = Brush(MinenixPopupChrome.InkMutedColor), Margin = new Thickness(0,2,0,0), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
             var b = MinenixPopupChrome.Button("", 350, background, foreground);
             // Height is reset to NaN so the button grows with wrapped detail text; MinHeight keeps
             // short texts at 52.
@@ -60,7 +60,7 @@ namespace FamilyPlanner {
             b.Click += delegate { SelectedAction = action; DialogResult = true; };
             return b;
         }
-        private static Brush B(string hex) { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
+        private static Brush Brush(string hex) { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
     }
 
     internal static class SubscriptionRecurrence {
