@@ -256,42 +256,42 @@ namespace FamilyPlanner {
         }
 
         internal static bool IsAlreadyDeleted(Exception error) {
-            var status = error as CalDavException;
-            return status != null && (status.Status == HttpStatusCode.NotFound
-                || status.Status == HttpStatusCode.Gone);
+            var davError = error as CalDavException;
+            return davError != null && (davError.Status == HttpStatusCode.NotFound
+                || davError.Status == HttpStatusCode.Gone);
         }
 
         /// <summary>
         /// 409 is grouped with 412 so both are handled as an edit conflict.
         /// </summary>
         internal static bool IsConflict(Exception error) {
-            var status = error as CalDavException;
-            return status != null && (status.Status == HttpStatusCode.PreconditionFailed
-                || status.Status == HttpStatusCode.Conflict);
+            var davError = error as CalDavException;
+            return davError != null && (davError.Status == HttpStatusCode.PreconditionFailed
+                || davError.Status == HttpStatusCode.Conflict);
         }
 
         internal static bool IsLoginRejected(Exception error) {
-            var status = error as CalDavException;
-            return status != null && status.Status == HttpStatusCode.Unauthorized;
+            var davError = error as CalDavException;
+            return davError != null && davError.Status == HttpStatusCode.Unauthorized;
         }
 
         /// <summary>
         /// Unlike IsLoginRejected, this also counts 403 as an access failure.
         /// </summary>
         internal static bool IsUnauthorized(Exception error) {
-            var status = error as CalDavException;
-            return status != null && (status.Status == HttpStatusCode.Unauthorized
-                || status.Status == HttpStatusCode.Forbidden);
+            var davError = error as CalDavException;
+            return davError != null && (davError.Status == HttpStatusCode.Unauthorized
+                || davError.Status == HttpStatusCode.Forbidden);
         }
 
         // What went wrong, in one word: "login" and "forbidden" need different
         // advice, as do a proxy, TLS and an unreachable server.
         internal static string FailureKind(Exception error) {
-            var status = error as CalDavException;
-            if (status != null) {
-                if (status.Status == HttpStatusCode.Unauthorized) return "login";
-                if (status.Status == HttpStatusCode.Forbidden) return "forbidden";
-                if (status.Status == HttpStatusCode.ProxyAuthenticationRequired) return "proxy";
+            var davError = error as CalDavException;
+            if (davError != null) {
+                if (davError.Status == HttpStatusCode.Unauthorized) return "login";
+                if (davError.Status == HttpStatusCode.Forbidden) return "forbidden";
+                if (davError.Status == HttpStatusCode.ProxyAuthenticationRequired) return "proxy";
                 return "server";
             }
             // HttpClient reports its 30-second timeout as TaskCanceledException, so that is

@@ -53,18 +53,18 @@ namespace FamilyPlanner {
         }
 
         internal static async Task<int> ConnectAsync(string kind, string server, string user, string password) {
-            string base_ = CalDavClient.Normalize(server);
+            string serverUrl = CalDavClient.Normalize(server);
             string name = (user ?? "").Trim();
             // For iCloud, all whitespace inside the password is removed, so a password pasted with
             // spaces still works. Other kinds only trim the ends.
             string code = kind == "icloud" ? new string((password ?? "").Where(x => !char.IsWhiteSpace(x)).ToArray()) : (password ?? "").Trim();
             List<CalDavCalendar> list;
-            using (CalDavClient client = new CalDavClient(base_, name, code)) {
+            using (CalDavClient client = new CalDavClient(serverUrl, name, code)) {
                 list = await client.ListCalendarsAsync();
             }
             // No account is saved unless the login listed at least one calendar.
             if (list.Count == 0) { throw new InvalidOperationException(MinenixLocalization.T("caldav.noCalendars")); }
-            CalDavAccounts.Save(new CalDavAccount { Kind = kind, Server = base_, User = name, Password = code });
+            CalDavAccounts.Save(new CalDavAccount { Kind = kind, Server = serverUrl, User = name, Password = code });
             return list.Count;
         }
 
@@ -122,12 +122,12 @@ namespace FamilyPlanner {
                 // The tag pairs the server CTag with today's date, so a new day forces a full
                 // fetch even when the CTag is unchanged. The fetch window moves with today and
                 // must be refilled.
-                string uri = string.IsNullOrWhiteSpace(calendar.CTag) ? null : calendar.CTag + "@" + today.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                string tag = string.IsNullOrWhiteSpace(calendar.CTag) ? null : calendar.CTag + "@" + today.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 // A calendar is skipped only if its tag matches and nothing touched it this run.
                 // That means no range override was hit, no local item is still pending, and the
                 // kind is not AnniversaryKind.
-                if (uri != null && known != null && known.SyncTag == uri && kind != AnniversaryKind && !refreshed.Contains(key) && !local.Any(x => x.GoogleCalendarId == key && x.PendingGoogleSync)) {
-                    source.SyncTag = uri;
+                if (tag != null && known != null && known.SyncTag == tag && kind != AnniversaryKind && !refreshed.Contains(key) && !local.Any(x => x.GoogleCalendarId == key && x.PendingGoogleSync)) {
+                    source.SyncTag = tag;
                     foreach (PlannerItem item in local.Where(x => x.GoogleCalendarId == key)) {
                         item.GoogleCalendarName = source.Name;
                         item.GoogleCalendarColor = source.Color;
@@ -142,11 +142,11 @@ namespace FamilyPlanner {
                 if (holiday) {
                     foreach (PlannerItem item in mine) { item.Category = "holiday"; item.GoogleReadOnly = true; }
                 }
-                Dictionary<string, string> known_ = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (PlannerItem item in mine.Where(x => !string.IsNullOrEmpty(x.RemoteETag))) { known_[ResourceOf(item)] = item.RemoteETag; }
+                Dictionary<string, string> knownETags = new Dictionary<string, string>(StringComparer.Ordinal);
+                foreach (PlannerItem item in mine.Where(x => !string.IsNullOrEmpty(x.RemoteETag))) { knownETags[ResourceOf(item)] = item.RemoteETag; }
                 // Entries without an ETag are always fetched again, because they cannot be
                 // compared.
-                IEnumerable<CalDavEntry> changed = entries.Where(x => string.IsNullOrEmpty(x.ETag) || !known_.TryGetValue(x.Href, out string seen) || seen != x.ETag);
+                IEnumerable<CalDavEntry> changed = entries.Where(x => string.IsNullOrEmpty(x.ETag) || !knownETags.TryGetValue(x.Href, out string seen) || seen != x.ETag);
                 List<string> hrefs = changed.Select(x => x.Href).ToList();
                 HashSet<string> merged = new HashSet<string>(StringComparer.Ordinal);
                 // Bodies are fetched in batches of FetchBatch hrefs per request.
@@ -170,7 +170,7 @@ namespace FamilyPlanner {
                 }
                 // An incomplete pass stores no tag, so the next sync cannot take the shortcut and
                 // will fetch again.
-                source.SyncTag = complete ? uri : null;
+                source.SyncTag = complete ? tag : null;
             }
             return result;
         }
@@ -297,8 +297,8 @@ namespace FamilyPlanner {
             // Occurrence items point to their series resource. Otherwise the "#" suffix is removed
             // from the event id.
             if (!string.IsNullOrWhiteSpace(item.GoogleRecurringEventId)) { return item.GoogleRecurringEventId; }
-            string eventId = item.GoogleEventId ?? "", marker = "#";
-            int i = eventId.IndexOf(marker[0]);
+            string eventId = item.GoogleEventId ?? "";
+            int i = eventId.IndexOf('#');
             return i < 0 ? eventId : eventId.Substring(0, i);
         }
 
@@ -602,12 +602,12 @@ namespace FamilyPlanner {
             Tuple<int, int> master = Master(lines);
             string start = Prop(lines, master, "DTSTART") ?? "";
             string value = ValueOf(start);
-            bool date_ = value.Length == 8, utc = !date_ && value.EndsWith("Z", StringComparison.OrdinalIgnoreCase), floating = !date_ && !utc && string.IsNullOrEmpty(ParamOf(start, "TZID"));
+            bool dated = value.Length == 8, utc = !dated && value.EndsWith("Z", StringComparison.OrdinalIgnoreCase), floating = !dated && !utc && string.IsNullOrEmpty(ParamOf(start, "TZID"));
             // UNTIL is set to the last instant before the cut occurrence. For a date series that
             // is the previous day, for example 20240305 gives 20240304. Otherwise it is one second
             // earlier, and it stays floating when the start is floating and becomes UTC when the
             // start is UTC or zoned.
-            string cut = date_ ? original.Date.AddDays(-1).ToString("yyyyMMdd", CultureInfo.InvariantCulture) : (floating ? original.AddSeconds(-1).ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture) : Utc(original.AddSeconds(-1)));
+            string cut = dated ? original.Date.AddDays(-1).ToString("yyyyMMdd", CultureInfo.InvariantCulture) : (floating ? original.AddSeconds(-1).ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture) : Utc(original.AddSeconds(-1)));
             int nested = 0;
             for (int i = master.Item1 + 1; i < master.Item2; i++) {
                 if (lines[i].StartsWith("BEGIN:", StringComparison.OrdinalIgnoreCase)) { nested++; continue; }

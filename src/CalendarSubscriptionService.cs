@@ -134,11 +134,11 @@ namespace FamilyPlanner
                             subscription.LastError = MinenixLocalization.T("subscription.notCalendar");
                             return ReadCache(subscription);
                         }
-                        var exceptions = CalendarExchangeService.ReadIcsEvents(text.Replace("\r\n", "\n").Split('\n'));
+                        var events = CalendarExchangeService.ReadIcsEvents(text.Replace("\r\n", "\n").Split('\n'));
                         // Repeating events are expanded only within one year back to two years
                         // ahead of today. Occurrences outside that window are not cached.
-                        var expanded = SubscriptionRecurrence.Expand(exceptions, DateTime.Today.AddYears(-1), DateTime.Today.AddYears(2));
-                        var unsupported = SubscriptionRecurrence.CountUnsupported(exceptions);
+                        var expanded = SubscriptionRecurrence.Expand(events, DateTime.Today.AddYears(-1), DateTime.Today.AddYears(2));
+                        var unsupported = SubscriptionRecurrence.CountUnsupported(events);
                         subscription.LastWarning = unsupported > 0 ? MinenixLocalization.F("subscription.unsupportedRepeat", unsupported) : null;
                         var items = Stamp(expanded, subscription);
                         // The cache is written before ETag and LastModified are updated. If the

@@ -276,12 +276,12 @@ namespace FamilyPlanner
             DateTime now = DateTime.Now;
             // If no entry suits the active language, a built-in feature promo is shown instead of
             // the feed.
-            var solo = model.Creatives.Where(x => MinenixAdSlot.ShowsInLanguage(x.Lang, MinenixLocalization.ActiveCatalogId)).ToArray();
-            if (solo.Length == 0) return new MinenixFeaturePromoCreative().Build(surface);
-            solo = MinenixAdSituation.Pick(solo, x => x.Hours, x => x.Months, now);
+            var candidates = model.Creatives.Where(x => MinenixAdSlot.ShowsInLanguage(x.Lang, MinenixLocalization.ActiveCatalogId)).ToArray();
+            if (candidates.Length == 0) return new MinenixFeaturePromoCreative().Build(surface);
+            candidates = MinenixAdSituation.Pick(candidates, x => x.Hours, x => x.Months, now);
             // This cannot be out of range, because Pick never returns an empty array for non-empty
             // input.
-            MinenixAdFeedCreative selected = solo[MinenixAdRotation.PickIndex(now, solo.Length)];
+            MinenixAdFeedCreative selected = candidates[MinenixAdRotation.PickIndex(now, candidates.Length)];
             var spec = new MinenixAdSpec
             {
                 Glyph = String.IsNullOrWhiteSpace(selected.Glyph) ? "important_day" : selected.Glyph,
@@ -352,8 +352,8 @@ namespace FamilyPlanner
             if (fitting.Length > 0) return fitting;
             // Tagged entries that do not fit now are removed here, so they only come back when
             // nothing is untagged.
-            T[] specific = all.Except(tagged).ToArray();
-            return specific.Length > 0 ? specific : all;
+            T[] untagged = all.Except(tagged).ToArray();
+            return untagged.Length > 0 ? untagged : all;
         }
 
         private static bool HasRule(string[] rules) { return rules != null && rules.Any(r => !String.IsNullOrWhiteSpace(r)); }

@@ -26,11 +26,11 @@ namespace FamilyPlanner {
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             var stack = new StackPanel { Margin = new Thickness(28, 16, 28, 24) };
             var header = new DockPanel { Margin = new Thickness(0, 0, 0, 3) };
-            var x = MinenixPopupChrome.CloseButton(this);
+            var close = MinenixPopupChrome.CloseButton(this);
             // The close button is added first and docked right, so the title, as the last child,
             // fills the remaining width.
-            DockPanel.SetDock(x, Dock.Right);
-            header.Children.Add(x);
+            DockPanel.SetDock(close, Dock.Right);
+            header.Children.Add(close);
             header.Children.Add(new TextBlock { Text = "온하루 · MINENIX", FontSize = 25, FontWeight = FontWeights.Bold, Foreground = Brush(MinenixPopupChrome.AccentInkColor), VerticalAlignment = VerticalAlignment.Center });
             // With no system title bar, the header is the only place the window can be dragged
             // from.

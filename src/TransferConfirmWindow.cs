@@ -82,9 +82,9 @@ namespace FamilyPlanner {
                         bool series = index == 1;
                         // A whitespace-only warning falls back to the normal series hint, in muted
                         // colour.
-                        bool corrupt = series && !String.IsNullOrWhiteSpace(seriesWarning);
-                        hint.Text = MinenixText.Words(corrupt ? seriesWarning : MinenixLocalization.T(series ? "transfer.scopeSeriesHint" : "transfer.scopeOccurrenceHint"));
-                        hint.Foreground = Brush(corrupt ? MinenixPopupChrome.WarningInkColor : MinenixPopupChrome.InkMutedColor);
+                        bool showWarning = series && !String.IsNullOrWhiteSpace(seriesWarning);
+                        hint.Text = MinenixText.Words(showWarning ? seriesWarning : MinenixLocalization.T(series ? "transfer.scopeSeriesHint" : "transfer.scopeOccurrenceHint"));
+                        hint.Foreground = Brush(showWarning ? MinenixPopupChrome.WarningInkColor : MinenixPopupChrome.InkMutedColor);
                     });
                 MinenixPopupChrome.StyleSegment(scope);
                 scope.Margin = new Thickness(10, 0, 0, 0);
