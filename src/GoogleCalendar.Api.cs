@@ -356,8 +356,7 @@ namespace FamilyPlanner
             item.GoogleTaskEvent = false;
             item.RemoteColorToken = e.ColorId ?? "";
             Dictionary<string, string> marks = MarksOf(e);
-            string marked = MinenixEventMarks.Category(marks);
-            string category = marked ?? item.Category;
+            string category = MinenixEventMarks.Category(marks) ?? item.Category;
             item.Category = ExternalCalendar.IsHolidayCalendar(calendar.Id, calendar.Name)
                 ? "holiday"
                 : special ? GoogleSpecialDays.Category(e.EventType) : CategoryIds.IsSlot(category) ? category : "personal";

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace FamilyPlanner
 {
@@ -45,7 +46,7 @@ namespace FamilyPlanner
             List<string> list = settings.CompletedGoogleEvents;
             if (list == null || list.Count == 0) return 0;
             // Matching uses the id alone. The stored date only matters for pruning.
-            var done = new HashSet<string>(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(list, KeyOf), delegate(string x) { return !string.IsNullOrEmpty(x); }));
+            var done = new HashSet<string>(list.Select(KeyOf).Where(x => !string.IsNullOrEmpty(x)));
             int restored = 0;
             foreach (PlannerItem item in items)
             {

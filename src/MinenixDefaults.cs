@@ -31,7 +31,7 @@ namespace FamilyPlanner
 
         public static void Apply(PlannerSettings s)
         {
-            s.Version = 56;
+            s.Version = SettingsMigration.SettingsVersion;
             s.LanguageMode = "system";
             s.ThemeId = "dark";
             s.Width = 1120;

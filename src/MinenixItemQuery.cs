@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace FamilyPlanner
 {
@@ -40,12 +41,8 @@ namespace FamilyPlanner
         {
             // A null sequence gives an empty list instead of throwing.
             if (items == null) return new System.Collections.Generic.List<PlannerItem>();
-            return System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.ThenBy(
-                    System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(
-                        items, x => x != null && x.Start >= from && x.Start < to && MatchesText(x, text)),
-                        x => x.Start),
-                    x => x.Title ?? ""));
+            return items.Where(x => x != null && x.Start >= from && x.Start < to && MatchesText(x, text))
+                .OrderBy(x => x.Start).ThenBy(x => x.Title ?? "").ToList();
         }
     }
 }

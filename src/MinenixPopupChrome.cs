@@ -234,7 +234,7 @@ namespace FamilyPlanner
         /// </summary>
         internal static Button Button(string text, double width, string background, string foreground)
         {
-            Button button = new Button
+            return new Button
             {
                 Content = text,
                 Width = width,
@@ -245,10 +245,9 @@ namespace FamilyPlanner
                 Cursor = Cursors.Hand,
                 Template = Rounded(10, null)
             };
-            return button;
         }
 
-        // The rounded template of ServiceConnectButton and GoogleSignInButton, with the border
+        // A rounded template like those ServiceConnectButton and GoogleSignInButton build, with the border
         // thickness and content alignments bound as well. A hover brush, when given, fills the
         // border under the mouse; otherwise hovering dims the button slightly.
         private static ControlTemplate Rounded(double radius, Brush hover)

@@ -178,7 +178,7 @@ namespace FamilyPlanner
             }
             // Only Return is tested here. Any other key falls through to the text box as normal
             // typing.
-            if (e.Key != Key.Return && e.Key != Key.Return) return;
+            if (e.Key != Key.Return) return;
             e.Handled = true;
             // Ctrl+Enter saves instead of adding a line.
             if ((Keyboard.Modifiers & ModifierKeys.Control) != 0) { Save(); return; }
