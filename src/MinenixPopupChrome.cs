@@ -247,7 +247,7 @@ namespace FamilyPlanner
             };
         }
 
-        // A rounded template like those ServiceConnectButton and GoogleSignInButton build, with the border
+        // A rounded template like ServiceConnectButton's and GoogleSignInButton's, with the border
         // thickness and content alignments bound as well. A hover brush, when given, fills the
         // border under the mouse; otherwise hovering dims the button slightly.
         private static ControlTemplate Rounded(double radius, Brush hover)
